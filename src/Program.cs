@@ -6,7 +6,7 @@ using System.Windows;
 
 namespace ZoteroCiteUpdater
 {
-    internal static class Program
+    internal static partial class Program
     {
         // ====================== -boot 后台进程的日志落盘 ======================
         private static void WriteLog(string msg)
@@ -170,8 +170,7 @@ namespace ZoteroCiteUpdater
             }
 
             // With none of -boot, -silent or -check given, the update window opens.
-            var app = new System.Windows.Application();
-            app.Run(new MainWindow());
+            ShowWindow(args);
             return 0;
         }
     }

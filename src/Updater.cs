@@ -535,10 +535,10 @@ namespace ZoteroCiteUpdater
     }
 
     // ===== entry =====
-    internal static class Program
+    internal static partial class Program
     {
-        [STAThread]
-        static void Main(string[] args)
+        // The update window, started by Main when no command-line mode is given.
+        static void ShowWindow(string[] args)
         {
             try
             {
