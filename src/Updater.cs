@@ -119,8 +119,8 @@ namespace ZoteroCiteUpdater
                 si.CreateNoWindow = true;
                 si.WindowStyle = ProcessWindowStyle.Hidden;
                 si.UseShellExecute = false;
-                Process p = Process.Start(si);
-                if (p != null) p.WaitForExit(4000);
+                using (Process p = Process.Start(si))
+                    if (p != null) p.WaitForExit(4000);
             }
             catch { }
         }
@@ -129,7 +129,7 @@ namespace ZoteroCiteUpdater
         {
             foreach (string n in AppConstants.PROC_NAMES)
             {
-                try { if (Process.GetProcessesByName(n).Length > 0) return true; }
+                try { Process[] ps = Process.GetProcessesByName(n); foreach (Process p in ps) p.Dispose(); if (ps.Length > 0) return true; }
                 catch { }
             }
             return false;
@@ -158,6 +158,7 @@ namespace ZoteroCiteUpdater
                 }
             }
             foreach (Process p in procs) { try { if (!p.HasExited) p.Kill(); } catch { } }
+            foreach (Process p in procs) p.Dispose();
             System.Threading.Thread.Sleep(600);
             RunKill("taskkill.exe", "/F /IM " + AppConstants.GUARD + ".exe /T");
             if (WpsRunning()) throw new Exception("WPS 关不掉（可能被 " + AppConstants.GUARD + " 反复拉起）。请手动结束后重试。");
@@ -271,7 +272,7 @@ namespace ZoteroCiteUpdater
                     {
                         try { pct(e.ProgressPercentage); } catch { }
                     };
-                wc.DownloadFile(new Uri(url), dest);
+                wc.DownloadFileTaskAsync(new Uri(url), dest).GetAwaiter().GetResult();
             }
             if (!File.Exists(dest)) throw new Exception("下载失败：文件没有落盘。");
             long size = new FileInfo(dest).Length;
