@@ -79,12 +79,12 @@ namespace ZoteroCiteUpdater
                         return 0;
                     }
 
-                    var chk0 = new Updater();
-                    if (!string.IsNullOrEmpty(url)) chk0.UpdateUrl = url;
-                    chk0.Log = m => log.AppendLine(m);
-                    chk0.Progress = _ => { };
+                    var updater = new Updater();
+                    if (!string.IsNullOrEmpty(url)) updater.UpdateUrl = url;
+                    updater.Log = m => log.AppendLine(m);
+                    updater.Progress = _ => { };
 
-                    Manifest man = chk0.Fetch();
+                    Manifest man = updater.Fetch();
                     string oldPath, oldVer = Util.Installed(out oldPath);
                     // Boot mode only updates an existing install. Silent mode below treats a
                     // missing install as needing an update.
@@ -102,7 +102,7 @@ namespace ZoteroCiteUpdater
                     }
 
                     WriteLog("[开始] " + oldVer + " → " + man.Latest);
-                    chk0.Apply(man, false, false);
+                    updater.Apply(man, false, false);
                     WriteLog("[成功] 已更新到 " + man.Latest + Environment.NewLine + log.ToString().TrimEnd());
                     return 0;
                 }
@@ -119,13 +119,13 @@ namespace ZoteroCiteUpdater
             if (silent || check)
             {
                 var sb = new StringBuilder();
-                var chk = new Updater();
-                if (!string.IsNullOrEmpty(url)) chk.UpdateUrl = url;
-                chk.Log = m => sb.AppendLine(m);
-                chk.Progress = _ => { };
+                var updater = new Updater();
+                if (!string.IsNullOrEmpty(url)) updater.UpdateUrl = url;
+                updater.Log = m => sb.AppendLine(m);
+                updater.Progress = _ => { };
                 try
                 {
-                    Manifest man = chk.Fetch();
+                    Manifest man = updater.Fetch();
                     string oldPath, oldVer = Util.Installed(out oldPath);
                     // A null installed version forces an install in silent mode.
                     bool needUp = oldVer == null || Util.CompareVersion(man.Latest, oldVer) > 0;
@@ -147,7 +147,7 @@ namespace ZoteroCiteUpdater
                     }
 
                     // This differs from the boot call only in the second argument.
-                    chk.Apply(man, true, false);
+                    updater.Apply(man, true, false);
                     File.AppendAllText(AppConstants.LogPath,
                         DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  [成功]" + Environment.NewLine + sb,
                         new UTF8Encoding(false));
