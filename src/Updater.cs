@@ -244,9 +244,9 @@ namespace ZoteroCiteUpdater
                 string[] order = { "native", "setup" };
                 foreach (string key in order)
                 {
-                    object isp;
-                    if (!pk.TryGetValue(key, out isp) || !(isp is Dictionary<string, object>)) continue;
-                    Dictionary<string, object> item = (Dictionary<string, object>)isp;
+                    object entry;
+                    if (!pk.TryGetValue(key, out entry) || !(entry is Dictionary<string, object>)) continue;
+                    Dictionary<string, object> item = (Dictionary<string, object>)entry;
                     object t;
                     if (item.TryGetValue("url", out t) && t != null) m.Url = t.ToString();
                     if (item.TryGetValue("sha256", out t) && t != null) m.Sha256 = t.ToString();
