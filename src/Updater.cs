@@ -291,7 +291,7 @@ namespace ZoteroCiteUpdater
 
             string exe = Path.Combine(Path.GetTempPath(), AppConstants.NAME + "-Setup-" + m.Latest + ".exe");
             Say("下载到：" + exe);
-            Download(m.Url, exe, delegate(int p) { Set(5 + p * 0.55); });
+            Download(m.Url, exe, delegate(int percent) { Set(5 + percent * 0.55); });
             Set(62);
 
             if (!string.IsNullOrEmpty(m.Sha256))
