@@ -148,7 +148,7 @@ namespace ZoteroCiteUpdater
             if (gentle)
             {
                 foreach (Process p in procs) { try { p.CloseMainWindow(); } catch { } }
-                System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
+                Stopwatch sw = Stopwatch.StartNew();
                 while (sw.ElapsedMilliseconds < 5000)
                 {
                     bool any = false;
@@ -268,7 +268,7 @@ namespace ZoteroCiteUpdater
             {
                 wc.Headers.Add("User-Agent", AppConstants.NAME + "-Updater/" + AppConstants.UPDATER_VERSION);
                 if (pct != null)
-                    wc.DownloadProgressChanged += delegate(object s, System.Net.DownloadProgressChangedEventArgs e)
+                    wc.DownloadProgressChanged += delegate(object s, DownloadProgressChangedEventArgs e)
                     {
                         try { pct(e.ProgressPercentage); } catch { }
                     };
