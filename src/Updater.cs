@@ -71,7 +71,7 @@ namespace ZoteroCiteUpdater
             if (!Directory.Exists(AppConstants.Jsaddons)) return null;
             string best = null;
             string[] dirs;
-            try { dirs = Directory.GetDirectories(AppConstants.Jsaddons, "ZoteroCiteWps_*"); }
+            try { dirs = Directory.GetDirectories(AppConstants.Jsaddons, AppConstants.NAME + "_*"); }
             catch { return null; }
             foreach (string dir in dirs)
             {
