@@ -281,9 +281,8 @@ namespace ZoteroCiteUpdater
 
         public void Apply(Manifest m, bool reopenWps, bool gentleClose)
         {
-            string cur;
             string oldFolder;
-            cur = Util.Installed(out oldFolder);
+            string cur = Util.Installed(out oldFolder);
             Say("当前版本：" + (cur ?? "未安装"));
             Say("最新版本：" + m.Latest);
             Say("安装包：" + m.Url);
